@@ -247,8 +247,9 @@ namespace repoInterface
                     else // Not logged in, go through the login process again
                     {
                         // Re-login failure is not passed on: requestAction runs either way, and
-                        // that request's own error reports the failure to its caller.
-                        Connect((err) =>
+                        // that request's own error reports the failure to its caller. It logs in
+                        // directly, as Connect would wait on this verification, which is unfinished.
+                        client.Login(connParam, (err) =>
                         {
                             // VerificationFinished is called on both paths so callers queued on
                             // OnLoginVerified are not left waiting.
