@@ -283,7 +283,7 @@ namespace repoInterface
             EnsureLoggedIn(() => {
                 client.HttpGetJson<Account>(accountDetailsURI, (accountData, ex) => {
                     // Callback
-                    callback(accountData.teamspaces, ex);
+                    callback(accountData?.teamspaces, ex);
                 });
             });
         }
@@ -299,7 +299,7 @@ namespace repoInterface
 
             EnsureLoggedIn(() => {
                 client.HttpGetJson<Teamspace>(projectListURI, (accountData, ex) => {
-                    callback(accountData.projects, ex);
+                    callback(accountData?.projects, ex);
                 });
             });
         }
@@ -393,7 +393,7 @@ namespace repoInterface
             EnsureLoggedIn(() => {
                 client.HttpGetJson<ModelRevisionList>(modelRevisionsURI, (modelData, ex) => {
                     // Callback
-                    callback(modelData.revisions.ToArray(), ex);
+                    callback(modelData?.revisions.ToArray(), ex);
                 });
             });
         }
@@ -703,7 +703,7 @@ namespace repoInterface
 
             EnsureLoggedIn(() => {
                 client.HttpGetJson<JobList>(jobsURI, (jobs, ex) => {
-                    callback(jobs.jobs, ex);
+                    callback(jobs?.jobs, ex);
                 });
             });
         }
@@ -835,12 +835,12 @@ namespace repoInterface
         }
 
         /// <summary>
-        /// Overwrites the stored username with the one the login endpoint reports.
+        /// Overwrites the stored username with the one the login endpoint reports; on an error it is kept.
         /// </summary>
         public void SetUsername(Action<RepoWebClientException> callback) {
             string loginUri = string.Format(connParam.apiAddress + "/v5/login");
             client.HttpGetJson<Account>(loginUri, (account, ex) => {
-                connParam.user = account.username;
+                if (ex == null) connParam.user = account.username;
                 callback(ex);
             });
         }

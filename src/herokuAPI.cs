@@ -96,14 +96,19 @@ namespace repoInterface
         internal event EventHandler OnLoginVerified;
 
         /// <summary>
-        /// Clears the flag before raising the event, then drops every subscriber, so each waiter is
-        /// notified once and a later check starts with no listeners.
+        /// Takes the subscribers and clears the flag under the lock, then notifies the ones taken, so
+        /// each waiter is notified once and a later check starts with no listeners.
         /// </summary>
         internal void VerificationFinished()
         {
-            verificationInProgress = false;
-            OnLoginVerified?.Invoke(this, EventArgs.Empty);
-            OnLoginVerified = null;
+            EventHandler waiters;
+            lock (verifyLoginLock)
+            {
+                waiters = OnLoginVerified;
+                OnLoginVerified = null;
+                verificationInProgress = false;
+            }
+            waiters?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -131,7 +136,7 @@ namespace repoInterface
             this.password = password;
             // Build the api server address
             Uri hostUri = new Uri(host);
-            apiAddress = hostUri.Scheme + "://" + hostUri.Host + "/api";
+            apiAddress = hostUri.Scheme + "://" + hostUri.Authority + "/api";
         }
     }
 

@@ -35,6 +35,9 @@ namespace repoInterface.Tests
             Assert.Equal("bob", repo.GetUsername());
             Assert.Null(Wait(done => repo.SetUsername(done)));
             Assert.Equal("bob", repo.GetUsername());
+            Wait(done => repo.LogOut(() => done(null)));
+            Assert.Equal("NOT_LOGGED_IN", Wait(done => repo.SetUsername(done)).data.code);
+            Assert.Equal("bob", repo.GetUsername());
 
             var ex = Wait(done => Controller().Connect(Host, "bob", "wrong", done));
             Assert.Equal("INCORRECT_USERNAME_OR_PASSWORD", ex.data.code);
@@ -64,6 +67,10 @@ namespace repoInterface.Tests
             var teamspace = Ok<List<Teamspace>>(done => repo.GetTeamspaceList(done)).Single();
             Assert.True(teamspace.name == "acme" && teamspace.isAdmin);
             Assert.Equal("Tower", Ok<List<Project>>(done => repo.GetProjectList("acme", done)).Single().name);
+            Assert.Equal("TEAMSPACE_NOT_FOUND", Call<List<Project>>(done => repo.GetProjectList("nowhere", done)).Item2.data.code);
+            var outsider = Controller();
+            Wait(done => outsider.Connect(Host, "alice", "wrong", done));
+            Assert.Equal("NOT_LOGGED_IN", Call<List<Teamspace>>(done => outsider.GetTeamspaceList(done)).Item2.data.code);
 
             var containers = Ok<List<Model>>(done => repo.GetContainerList("acme", "p1", done));
             containers.Sort(new ModelCompare());
@@ -88,6 +95,7 @@ namespace repoInterface.Tests
 
             var federation = Ok<List<Model>>(done => repo.GetFederationList("acme", "p1", done)).Single();
             Assert.Equal(2, Ok<ModelStat>(done => repo.GetModelStat(federation, done)).containers.Count);
+            Assert.Equal("NOT_FOUND", Call<ModelRevision[]>(done => repo.GetModelRevisions(federation, done)).Item2.data.code);
             var settings = Ok<ModelSettings>(done => repo.GetModelSettings(federation, done));
             Assert.Equal(new[] { "Structure", "Services" }, settings.subModels.Select(m => m.name));
             Assert.Equal("Clash", settings.properties.topicTypes[0].label);
@@ -115,6 +123,7 @@ namespace repoInterface.Tests
             var repo = StandIn.SignIn();
             Assert.Contains("RFI", Ok<TeamspaceSetting>(done => repo.GetTeamspaceSetting("acme", done)).topicTypes);
             Assert.Equal(2, Ok<List<JobInfo>>(done => repo.GetJobs("acme", done)).Count);
+            Assert.Equal("TEAMSPACE_NOT_FOUND", Call<List<JobInfo>>(done => repo.GetJobs("nowhere", done)).Item2.data.code);
             Assert.Equal("Architect", Ok<string>(done => repo.GetUserJob("acme", done)));
             var me = Ok<List<TeamspaceUser>>(done => repo.GetTeamspaceUsers("acme", done)).Single(u => u.isCurrentUser);
             Assert.Equal(("alice", "Liddell"), (me.user, me.lastName));

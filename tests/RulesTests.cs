@@ -77,6 +77,7 @@ namespace repoInterface.Tests
                     ""Default View"": { ""camera"": { ""position"": [0, 0, 0], ""forward"": [0, 0, 1], ""up"": [0, 1, 0] } } },
                 ""modules"": { ""Safety"": { ""Level"": ""High"" } } }");
             Assert.Equal("Open", ticket.GetPropertyValue<string>("Status"));
+            Assert.Equal("Open", ticket.GetPropertyValue<string>("Status", ""));
             Assert.Equal("High", ticket.GetPropertyValue<string>("Level", "Safety"));
             Assert.Null(ticket.GetPropertyValue<string>("Level", "Missing"));
             Assert.Null(ticket.GetPropertyValue<string>("Missing"));

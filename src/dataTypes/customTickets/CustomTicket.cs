@@ -23,7 +23,7 @@ namespace repoInterface.dataTypes.customTickets
         /// </summary>
         private TemplateProperty GetProperty(string module, string propertyName)
         {
-			var propList = module == null ? properties : modules.FirstOrDefault(mod => mod.name == module)?.properties;
+			var propList = module == null ? properties : modules?.FirstOrDefault(mod => mod.name == module)?.properties;
             
             return propList?.FirstOrDefault(prop => prop.name == propertyName);
         }
@@ -376,7 +376,7 @@ namespace repoInterface.dataTypes.customTickets
         /// </summary>
         public T GetPropertyValue<T>(string propertyName, string module = null)
         {
-            if (module != null && !modules.ContainsKey(module))
+            if (!string.IsNullOrEmpty(module) && !modules.ContainsKey(module))
             {
                 return default;
             }
