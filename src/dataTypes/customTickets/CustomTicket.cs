@@ -46,9 +46,7 @@ namespace repoInterface.dataTypes.customTickets
         /// </summary>
         public List<int> GetDefaultPinColor(CustomTicket ticket)
         {
-            var pin = DefaultPin;
-            var result = pin?.DetermineColour(ticket);
-            return result;
+            return DefaultPin?.DetermineColour(ticket);
         }
         
         /// <summary>
@@ -57,8 +55,7 @@ namespace repoInterface.dataTypes.customTickets
         /// </summary>
         public Tuple<string, string> GetDefaultPinConditionalProperty()
         {
-            var pin = DefaultPin;
-            if (pin?.color?.property is {} pinProp)
+            if (DefaultPin?.color?.property is {} pinProp)
             {
                 return new Tuple<string, string>(pinProp.module, pinProp.name);
             }
@@ -156,13 +153,12 @@ namespace repoInterface.dataTypes.customTickets
         /// </summary>
         public List<int> DetermineColour(CustomTicket ticket)
         {
-            var c = color;
-            if (c == null)
+            if (color == null)
             {
                 return null;
             }
 
-            if (c.property is { } metadata)
+            if (color.property is { } metadata)
             {
                 // Compares as strings, so a non-string property value only matches after
                 // converting it to string through JSON.
@@ -171,7 +167,7 @@ namespace repoInterface.dataTypes.customTickets
                 {
                     // Throws NullReferenceException if the colour has a property but no mapping
                     // list.
-                    var matchingValue = c.mapping.FirstOrDefault(map => map.value == propValue);
+                    var matchingValue = color.mapping.FirstOrDefault(map => map.value == propValue);
                     if (matchingValue != null)
                     {
                         return matchingValue.color;
@@ -179,7 +175,7 @@ namespace repoInterface.dataTypes.customTickets
                 }
             }
 
-            return c.mapping.FirstOrDefault(map => map.@default != null)?.@default;
+            return color.mapping.FirstOrDefault(map => map.@default != null)?.@default;
         }
     }
 
