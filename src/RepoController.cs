@@ -298,8 +298,8 @@ namespace repoInterface
             string projectListURI = string.Format(connParam.apiAddress + "/v5/teamspaces/{0}/projects", teamspaceName);
 
             EnsureLoggedIn(() => {
-                client.HttpGetJson<Teamspace>(projectListURI, (accountData, ex) => {
-                    callback(accountData?.projects, ex);
+                client.HttpGetJson<Teamspace>(projectListURI, (teamspaceData, ex) => {
+                    callback(teamspaceData?.projects, ex);
                 });
             });
         }
@@ -688,10 +688,10 @@ namespace repoInterface
 
         public void PostNewRisk(Model model, RiskDetails newRisk, Action<RiskDetails, RepoWebClientException> callback)
         {
-            var issueURI = string.Format(connParam.apiAddress + "/{0}/{1}/risks", model.teamspace, model._id);
+            var riskURI = string.Format(connParam.apiAddress + "/{0}/{1}/risks", model.teamspace, model._id);
 
             EnsureLoggedIn(() => {
-                client.HttpPost(issueURI, newRisk, (RiskDetails risk, RepoWebClientException ex) => {
+                client.HttpPost(riskURI, newRisk, (RiskDetails risk, RepoWebClientException ex) => {
                     callback(risk, ex);
                 });
             });
